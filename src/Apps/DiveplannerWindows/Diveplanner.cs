@@ -168,7 +168,7 @@ class MainForm : Form
   internal static string ResourcesDirectory =>
     Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources");
 
-  static string TemporaryDirectory => Path.GetTempPath().TrimEnd('\\');
+  static string TemporaryDirectory => Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar);
 
   internal DiveComputerBluetooth Bluetooth =>
     bluetooth ??= new DiveComputerBluetooth(this, aJSON => webView.CoreWebView2?.PostWebMessageAsJson(aJSON));
@@ -342,9 +342,9 @@ class MainForm : Form
 
     string UrlUnder(string aPath, string aDirectory, string aHost)
     {
-      var myRoot = Path.GetFullPath(aDirectory).TrimEnd('\\') + "\\";
+      var myRoot = Path.GetFullPath(aDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
       if (!aPath.StartsWith(myRoot, StringComparison.OrdinalIgnoreCase)) return null;
-      return "https://" + aHost + "/" + string.Join("/", aPath.Substring(myRoot.Length).Split('\\')
+      return "https://" + aHost + "/" + string.Join("/", aPath.Substring(myRoot.Length).Split(Path.DirectorySeparatorChar)
         .Select(Uri.EscapeDataString));
     }
 
