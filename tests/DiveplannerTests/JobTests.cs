@@ -35,7 +35,7 @@ public class JobTests
     [Fact]
     public void J2_ALaterLaunchHandsItsDocumentToTheRunningWindow()
     {
-        var aHome = Path.Combine(Path.GetTempPath(), "DiveplannerTests", Guid.NewGuid().ToString("N"));
+        var aHome = Run.NewFolder();
         var aRun = new Run(@"
             chrome.webview.addEventListener('message', function (anEvent) {
                 if (anEvent.data.type == 'open') { report('open.json', anEvent.data); exit(); }
@@ -51,7 +51,7 @@ public class JobTests
         }
         aRun.Wait();
         Assert.Equal("/dives/Blue Hole ü.dpd", Text(aRun.Json("open.json"), "argument"));
-        Assert.True(Directory.Exists(Path.Combine(aHome, "Diveplanner")));
+        Assert.True(Directory.Exists(aHome + "Diveplanner"));
     }
 
     [Fact]
@@ -108,7 +108,9 @@ public class JobTests
     [Fact]
     public void J6_OtherFilesAreReadCopiedAndAddressed()
     {
-        var anElsewhere = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Elsewhere ü.txt");
+        // The run gets a temporary directory of its own, so the folder beside it is elsewhere.
+        var aTemporary = Run.NewFolder() + "temporary/";
+        var anElsewhere = Path.GetDirectoryName(aTemporary.TrimEnd('/')) + "/Elsewhere ü.txt";
         File.WriteAllText(anElsewhere, "elsewhere");
         var aRun = new Run(@"
             var text = dp.WriteTemporaryFile('../Note ü.txt', 'temporary ü'), data = dp.WriteTemporaryData('dive.bin', 'AAEC');
@@ -120,7 +122,7 @@ public class JobTests
                 temporaryUrl: dp.FileUrl(text),
                 elsewhereUrl: dp.FileUrl(" + JsonSerializer.Serialize(anElsewhere) + @")
             });
-            exit();");
+            exit();", anEnvironment: new Dictionary<string, string> { ["TMPDIR"] = Directory.CreateDirectory(aTemporary).FullName });
         aRun.Wait();
         var someFiles = aRun.Json("other.json");
         Assert.Equal("Note ü.txt", Path.GetFileName(Text(someFiles, "text")));
@@ -130,7 +132,8 @@ public class JobTests
         Assert.False(someFiles.GetProperty("missing").GetBoolean());
         Assert.Equal(JsonValueKind.Null, someFiles.GetProperty("unreadable").ValueKind);
         Assert.Equal("https://data.diveplanner/Logbook/dive.txt", Text(someFiles, "dataUrl"));
-        Assert.Equal("https://tmp.diveplanner/" + string.Join("/", Text(someFiles, "text").Substring(Path.GetTempPath().Length).Split('/').Select(Uri.EscapeDataString)),
+        Assert.StartsWith(aTemporary + "Diveplanner/", Text(someFiles, "text"));
+        Assert.Equal("https://tmp.diveplanner/Diveplanner/" + Path.GetFileName(Path.GetDirectoryName(Text(someFiles, "text"))) + "/Note%20%C3%BC.txt",
             Text(someFiles, "temporaryUrl"));
         Assert.Equal("https://data.diveplanner/Caches/view/Elsewhere%20%C3%BC.txt", Text(someFiles, "elsewhereUrl"));
         Assert.Equal("elsewhere", File.ReadAllText(aRun.DataDirectory + "/Caches/view/Elsewhere ü.txt"));
@@ -193,7 +196,10 @@ public class JobTests
     [Fact]
     public void J10_VideosAreCorrectedFailOrAreCancelled()
     {
-        var aRun = new Run(@"
+        var aVideo = Enumerable.Range(0, 100000).Select(anIndex => (byte)anIndex).ToArray();
+        var anInput = Run.NewFolder() + "dive.mp4";
+        File.WriteAllBytes(anInput, aVideo);
+        var aRun = new Run("var input = " + JsonSerializer.Serialize(anInput) + ";" + @"
             var progress = [], done = {};
             chrome.webview.addEventListener('message', function (anEvent) {
                 var aMessage = anEvent.data;
@@ -201,12 +207,10 @@ public class JobTests
                 if (aMessage.type == 'videoDone') done[aMessage.id] = aMessage.error;
                 if (Object.keys(done).length == 3) { report('video.json', { ids: ids, progress: progress, done: done }); exit(); }
             });
-            var ids = [dp.CorrectVideo(folder + 'dive.mp4', folder + 'corrected.mp4', '{}', ''),
+            var ids = [dp.CorrectVideo(input, folder + 'corrected.mp4', '{}', ''),
                 dp.CorrectVideo(folder + 'none.mp4', folder + 'never.mp4', '{}', ''),
-                dp.CorrectVideo(folder + 'dive.mp4', folder + 'cancelled.mp4', '{}', '')];
+                dp.CorrectVideo(input, folder + 'cancelled.mp4', '{}', '')];
             dp.CancelVideoCorrection(ids[2]);");
-        var aVideo = Enumerable.Range(0, 100000).Select(anIndex => (byte)anIndex).ToArray();
-        File.WriteAllBytes(aRun.Folder + "dive.mp4", aVideo);
         aRun.Wait();
         var aReport = aRun.Json("video.json");
         var someIDs = aReport.GetProperty("ids").EnumerateArray().Select(anID => anID.GetInt32().ToString()).ToArray();

@@ -25,7 +25,7 @@ class Run
     internal static readonly string Program = Path.Combine(Root, "src", "Apps", "DiveplannerWindows", "bin",
         new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "Diveplanner.exe");
 
-    internal readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "DiveplannerTests", Guid.NewGuid().ToString("N"))).FullName + "/";
+    internal readonly string Folder = NewFolder();
     internal string DataDirectory => Folder + "data";
     internal string Script => Folder + "automation.js";
     readonly Process process;
@@ -46,6 +46,10 @@ class Run
         process = Process.Start(aStart);
         output = process.StandardOutput.ReadToEndAsync();
     }
+
+    // A folder of a test's own, for a run or for what a test makes before it.
+    internal static string NewFolder() =>
+        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "DiveplannerTests", Guid.NewGuid().ToString("N"))).FullName + "/";
 
     // What the program printed, once the script has ended it.
     internal string Wait()
