@@ -82,8 +82,9 @@ class Run
     internal static string Tool(string aName, string someArguments)
     {
         var aTool = Process.Start(new ProcessStartInfo(aName, someArguments) { UseShellExecute = false, RedirectStandardOutput = true });
-        var anOutput = aTool.StandardOutput.ReadToEnd();
-        aTool.WaitForExit();
-        return anOutput.Trim();
+        // A window that never shows must not hold the tests up.
+        if (!aTool.WaitForExit(60000))
+            aTool.Kill();
+        return aTool.StandardOutput.ReadToEnd().Trim();
     }
 }
