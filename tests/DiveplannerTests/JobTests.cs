@@ -146,14 +146,22 @@ public class JobTests
             var opened = dp.OpenFiles('', true);
             report('dialogs.json', { opened: opened, saved: dp.SaveTextAs('saved ü', 'notes.txt', 'Text|*.txt') });
             exit();");
-        Run.Tool("xdotool", "search --sync --name \"^Open$\" windowfocus --sync key Escape");
-        Run.Tool("xdotool", "search --sync --name \"^Save As$\" windowfocus --sync type \"" + aRun.Folder + "saved.txt\"");
+        Answer("Open", "key Escape");
+        Answer("Save As", "type \"" + aRun.Folder + "saved.txt\"");
         Run.Tool("xdotool", "key Return");
         aRun.Wait();
         var someDialogs = aRun.Json("dialogs.json");
         Assert.Equal("[]", Text(someDialogs, "opened"));
         Assert.Equal(aRun.Folder + "saved.txt", Text(someDialogs, "saved"));
         Assert.Equal("saved ü", File.ReadAllText(aRun.Folder + "saved.txt"));
+    }
+
+    // A dialog takes keys only once it has settled, some time after it shows.
+    static void Answer(string aDialog, string someKeys)
+    {
+        Run.Tool("xdotool", "search --sync --name \"^" + aDialog + "$\"");
+        Thread.Sleep(1000);
+        Run.Tool("xdotool", "search --name \"^" + aDialog + "$\" windowfocus --sync " + someKeys);
     }
 
     [Fact]
