@@ -32,10 +32,7 @@ namespace Windows.Devices.Radios
 
 namespace Windows.Storage.Streams
 {
-	public interface IBuffer
-	{
-		uint Length { get; }
-	}
+	public interface IBuffer { }
 }
 
 namespace System
@@ -53,7 +50,6 @@ namespace System.Runtime.InteropServices.WindowsRuntime
 		class ArrayBuffer : IBuffer
 		{
 			internal byte[] bytes;
-			public uint Length => (uint)bytes.Length;
 		}
 
 		public static IBuffer AsBuffer(this byte[] someBytes) => new ArrayBuffer { bytes = someBytes.ToArray() };
