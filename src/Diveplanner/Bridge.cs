@@ -186,8 +186,8 @@ public class Bridge
         try
         {
             string aDestination = DataPath(anOtherRelativePath);
-            if (File.Exists(aDestination)) File.Delete(aDestination);
-            File.Move(DataPath(aRelativePath), aDestination);
+            if (File.Exists(aDestination)) File.Replace(DataPath(aRelativePath), aDestination, null);
+            else File.Move(DataPath(aRelativePath), aDestination);
             return true;
         }
         catch (Exception) { return false; }

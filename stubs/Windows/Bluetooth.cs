@@ -160,12 +160,15 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 		public IReadOnlyList<GattCharacteristic> Characteristics { get; internal set; }
 	}
 
-	public class GattDeviceService
+	public class GattDeviceService : IDisposable
 	{
 		readonly GattCharacteristic characteristic = new GattCharacteristic();
 
 		public Task<GattCharacteristicsResult> GetCharacteristicsAsync(BluetoothCacheMode aMode) =>
 			Task.FromResult(new GattCharacteristicsResult { Characteristics = new[] { characteristic } });
+
+		// The stand-in holds no link to close.
+		public void Dispose() { }
 	}
 
 	public class GattValueChangedEventArgs

@@ -88,6 +88,7 @@ public class JobTests
                 missing: dp.ReadText('notes/none.txt'),
                 data: dp.WriteData('notes/data.bin', 'AAEC'),
                 moved: dp.MoveFile('notes/plan.txt', 'notes/moved.txt'),
+                movedMissing: dp.MoveFile('notes/none.txt', 'notes/moved.txt'),
                 deleted: dp.DeleteFile('notes/data.bin'),
                 outside: dp.WriteText('../outside.txt', 'no'),
                 readOutside: dp.ReadText('../automation.js')
@@ -99,6 +100,7 @@ public class JobTests
         Assert.Equal(JsonValueKind.Null, someFiles.GetProperty("missing").ValueKind);
         Assert.Equal(JsonValueKind.Null, someFiles.GetProperty("readOutside").ValueKind);
         Assert.False(someFiles.GetProperty("outside").GetBoolean());
+        Assert.False(someFiles.GetProperty("movedMissing").GetBoolean());
         Assert.All(new[] { "first", "second", "data", "moved", "deleted" }, aName => Assert.True(someFiles.GetProperty(aName).GetBoolean()));
         Assert.Equal(new[] { "moved.txt" }, Directory.GetFiles(aRun.DataDirectory + "/notes").Select(Path.GetFileName));
         Assert.Equal("second ü", File.ReadAllText(aRun.DataDirectory + "/notes/moved.txt"));

@@ -25,6 +25,7 @@ class DiveComputerBluetooth
 	readonly BluetoothLEAdvertisementWatcher watcher;
 	readonly Dictionary<string, string> discovered = new Dictionary<string, string>();
 	readonly Dictionary<string, BluetoothLEDevice> connected = new Dictionary<string, BluetoothLEDevice>();
+	readonly Dictionary<string, IReadOnlyList<GattDeviceService>> services = new Dictionary<string, IReadOnlyList<GattDeviceService>>();
 	readonly Dictionary<string, GattCharacteristic> dataCharacteristics = new Dictionary<string, GattCharacteristic>();
 	readonly Dictionary<string, Task> pendingWrites = new Dictionary<string, Task>();
 
@@ -161,6 +162,8 @@ class DiveComputerBluetooth
 				Fail(aDeviceID, "Dive computer service not found");
 				return;
 			}
+			// Each service holds the link open until it is disposed
+			services[aDeviceID] = anAccessedServices.Services;
 
 			GattCharacteristicsResult anAccessedCharacteristics = await aService.GetCharacteristicsAsync(BluetoothCacheMode.Uncached);
 			GattCharacteristic aCharacteristic = anAccessedCharacteristics.Status != GattCommunicationStatus.Success ? null :
@@ -237,6 +240,12 @@ class DiveComputerBluetooth
 	{
 		dataCharacteristics.Remove(aDeviceID);
 		pendingWrites.Remove(aDeviceID);
+		if (services.TryGetValue(aDeviceID, out IReadOnlyList<GattDeviceService> someServices))
+		{
+			services.Remove(aDeviceID);
+			foreach (GattDeviceService aService in someServices)
+				aService.Dispose();
+		}
 		if (connected.TryGetValue(aDeviceID, out BluetoothLEDevice aPeripheral))
 		{
 			connected.Remove(aDeviceID);
