@@ -338,7 +338,7 @@ class MainForm : Form
   // else is copied to the cache first.
   internal string FileUrl(string anAbsolutePath)
   {
-    var myDirectory = Engine.LongPath(Path.GetFullPath(anAbsolutePath));
+    var myPath = Engine.LongPath(Path.GetFullPath(anAbsolutePath));
 
     string UrlUnder(string aPath, string aDirectory, string aHost)
     {
@@ -348,16 +348,16 @@ class MainForm : Form
         .Select(Uri.EscapeDataString));
     }
 
-    var myMapped = UrlUnder(myDirectory, Engine.DataDirectory, kDataHost)
-      ?? UrlUnder(myDirectory, TemporaryDirectory, kTemporaryHost)
-      ?? UrlUnder(myDirectory, ResourcesDirectory, kResourcesHost);
+    var myMapped = UrlUnder(myPath, Engine.DataDirectory, kDataHost)
+      ?? UrlUnder(myPath, TemporaryDirectory, kTemporaryHost)
+      ?? UrlUnder(myPath, ResourcesDirectory, kResourcesHost);
     if (myMapped != null) return myMapped;
 
     // Anywhere else — the network, say, or another volume: copy it into the
     // cache before the client will read it.
-    var myCopy = Path.Combine(Engine.DataDirectory, "Caches", "view", Path.GetFileName(myDirectory));
+    var myCopy = Path.Combine(Engine.DataDirectory, "Caches", "view", Path.GetFileName(myPath));
     Directory.CreateDirectory(Path.GetDirectoryName(myCopy));
-    File.Copy(myDirectory, myCopy, true);
+    File.Copy(myPath, myCopy, true);
     return UrlUnder(myCopy, Engine.DataDirectory, kDataHost);
   }
 
