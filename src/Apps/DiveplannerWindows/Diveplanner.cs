@@ -254,12 +254,12 @@ class MainForm : Form
 
     myCore.WebMessageReceived += WebMessageReceived;
 
-    Engine.VideoProgressed += (myDiveID, myFraction) => BeginInvoke(new Action(() =>
+    Engine.VideoProgressed += (myCorrectionID, myFraction) => BeginInvoke(new Action(() =>
       webView.CoreWebView2?.PostWebMessageAsJson(
-        "{\"type\":\"videoProgress\",\"id\":" + myDiveID + ",\"fraction\":" + myFraction.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}")));
-    Engine.VideoCorrected += (myDiveID, myError) => BeginInvoke(new Action(() =>
+        "{\"type\":\"videoProgress\",\"id\":" + myCorrectionID + ",\"fraction\":" + myFraction.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}")));
+    Engine.VideoCorrected += (myCorrectionID, myError) => BeginInvoke(new Action(() =>
       webView.CoreWebView2?.PostWebMessageAsJson(
-        "{\"type\":\"videoDone\",\"id\":" + myDiveID + ",\"error\":" + JsonSerializer.Serialize(myError) + "}")));
+        "{\"type\":\"videoDone\",\"id\":" + myCorrectionID + ",\"error\":" + JsonSerializer.Serialize(myError) + "}")));
     Engine.NotificationReceived += (myMessage, myPayload) =>
     {
       var myJSON = "{\"type\":\"notification\",\"message\":" + JsonSerializer.Serialize(myMessage) + ",\"payload\":" + myPayload + "}";
