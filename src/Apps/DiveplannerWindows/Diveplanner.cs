@@ -146,7 +146,7 @@ class MainForm : Form
   const string kTemporaryHost = "tmp.diveplanner";
 
   // Created on demand, so an unattended run never touches
-  // Windows.Devices.Bluetooth.Rfcomm.
+  // Windows.Devices.Bluetooth.
   DiveComputerBluetooth bluetooth;
 
   // In Develop mode the WebView2 content is served from the project directory,
@@ -387,7 +387,7 @@ class MainForm : Form
   void SaveWindowBounds()
   {
     if (Program.AutomationScript != null) return;
-    var myBounds = this.WindowState == FormWindowState.Normal ? this.Bounds : RestoreBounds;
+    var myBounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
     try
     {
       File.WriteAllText(BoundsFile, JsonSerializer.Serialize(new
